@@ -98,6 +98,10 @@ namespace services.mvc.theme.Tests
             Assert.Equal(200, missing.GetProperty("status").GetInt32());
             Assert.Equal("http://front.example/page", missing.GetProperty("referer").GetString());
 
+            // a name found only in the theme's folder path or inside another file's name is no layout
+            foreach (var partial in new[] { "forte", "ai" })
+                Assert.Equal(missing.GetProperty("content").GetString(), service.Get("/api/Theme/forte/" + partial).GetProperty("content").GetString());
+
             var unknown = service.Get("/api/Theme/nosuch/main");
             Assert.Equal(400, unknown.GetProperty("status").GetInt32());
             Assert.Contains("La plantilla [nosuch] no existe", unknown.GetProperty("content").GetString());

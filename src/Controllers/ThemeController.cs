@@ -262,7 +262,7 @@ namespace services.mvc.theme.Controllers
 
                         // Aqui vemos si el archivo o layout es el mismo que se pretende mostar si es asi 
                         // entonces lo obtenemos y ya tenemos todos los datos confirmados para mostrar
-                        if (file.Contains(layout))
+                        if (Path.GetFileNameWithoutExtension(file) == layout)
                         {
                             // Obtenemos el contenido del layout actual 
                             layoutPathServer = Utils.GetContentFile(file);
