@@ -92,12 +92,12 @@ namespace services.mvc.theme.Controllers
             // Contenido de la vista actual
             string layoutPathServer = "";
 
-            System.String serviceUrlServer = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority) ;
+            string serviceUrlServer = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority) ;
 
             var referer = serviceUrlServer;
             if (HttpContext.Current.Request.Headers.AllKeys.Contains("Referer"))
             {                
-                referer = HttpContext.Current.Request.Headers["Referer"].ToString();
+                referer = HttpContext.Current.Request.Headers["Referer"];
             }
 
             //listado de urls del css y js de la vista correspondiente
@@ -185,7 +185,7 @@ namespace services.mvc.theme.Controllers
             dynamic themeUrlConfig = Utils.GetObjectJson(filePathGlobalJson);
 
             //se optiene la url del servicio Theme
-            System.String serviceUrlServer = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority);                      
+            string serviceUrlServer = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority);                      
 
             string themePath = "";            
 
@@ -200,7 +200,7 @@ namespace services.mvc.theme.Controllers
             var referer = serviceUrlServer;
             if (HttpContext.Current.Request.Headers.AllKeys.Contains("Referer"))
             {
-                referer = HttpContext.Current.Request.Headers["Referer"].ToString();
+                referer = HttpContext.Current.Request.Headers["Referer"];
             }
 
             try
@@ -212,10 +212,10 @@ namespace services.mvc.theme.Controllers
                 string filenoFoundPathServer = "";
 
                 if (ConfigurationManager.AppSettings.AllKeys.Contains("serviceCss"))
-                    urlFreeText = ConfigurationManager.AppSettings["serviceCss"].ToString();
+                    urlFreeText = ConfigurationManager.AppSettings["serviceCss"];
 
                 if (ConfigurationManager.AppSettings.AllKeys.Contains("serviceJs"))
-                    urlServiceCollectJs = ConfigurationManager.AppSettings["serviceJs"].ToString();
+                    urlServiceCollectJs = ConfigurationManager.AppSettings["serviceJs"];
 
                 // Buscamos si existe el theme dentro de ese catalogo
                 foreach (var configTheme in themeUrlConfig.theme)
