@@ -90,7 +90,7 @@ namespace services.mvc.theme.Controllers
             string themePath = "";                        
             
             // Contenido de la vista actual
-            string layoutPathServer = "";
+            string layoutContent = "";
 
             string serviceUrlServer = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority) ;
 
@@ -125,7 +125,7 @@ namespace services.mvc.theme.Controllers
 
                                 // En caso de ser el layout buscado entonces obtenemos los datos para procesar el contenido
                                 if (fileDirectoryViews.ToLower().Contains(".html") || fileDirectoryViews.ToLower().Contains(".cshtml"))
-                                    layoutPathServer += Utils.GetContentFile(fileDirectoryViews);
+                                    layoutContent += Utils.GetContentFile(fileDirectoryViews);
   
                                 //jsFiles              
                                 if (fileDirectoryViews.ToLower().Contains(".js"))
@@ -142,21 +142,21 @@ namespace services.mvc.theme.Controllers
 
 
                 // No se encuentra el layout para la plantilla actual
-                if (layoutPathServer.Length==0)
+                if (layoutContent.Length==0)
                 {
                     throw new Exception(string.Format("El paquete de vista [{0}] no existe en el catálogo.", view));
                 }
             }
             catch (Exception ex)
             {
-                layoutPathServer = string.Format("<p>{0}</p>", HttpUtility.HtmlEncode(ex.Message));
+                layoutContent = string.Format("<p>{0}</p>", HttpUtility.HtmlEncode(ex.Message));
                 error = ex.StackTrace;
                 status = 400;
             }
 
             return new
             {
-                content = layoutPathServer,
+                content = layoutContent,
                 path = string.Format("{0}/{1}",serviceUrlServer, themePath),
                 referer = referer,
                 status = status,
@@ -194,7 +194,7 @@ namespace services.mvc.theme.Controllers
             string urlServiceCollectJs = "";
                         
             // Contenido del layout actual
-            string layoutPathServer = "";
+            string layoutContent = "";
 
 
             var referer = serviceUrlServer;
@@ -208,8 +208,8 @@ namespace services.mvc.theme.Controllers
                 bool existThemeInCatalog = false;
                 bool layoutInThemeExist = false;
                 String filePathThemes = "";
-                String layoutPathConfig = "";
-                string filenoFoundPathServer = "";
+                String noFoundLayout = "";
+                string noFoundContent = "";
 
                 if (ConfigurationManager.AppSettings.AllKeys.Contains("serviceCss"))
                     urlFreeText = ConfigurationManager.AppSettings["serviceCss"];
@@ -230,7 +230,7 @@ namespace services.mvc.theme.Controllers
                         filePathThemes = nameConfigThemeValue.path;
 
                         // Obtenemos el nombre del layout que se muestra cuando no se encuentra el buscado
-                        layoutPathConfig = nameConfigThemeValue.noFound;
+                        noFoundLayout = nameConfigThemeValue.noFound;
 
                         existThemeInCatalog = true;
                         break;
@@ -243,17 +243,17 @@ namespace services.mvc.theme.Controllers
                 if (existThemeInCatalog)
                 {
                     // obtenemos todos los archivos del directorio del theme
-                    string[] currentDirectories = Directory.GetFiles(HttpContext.Current.Server.MapPath(filePathThemes));
+                    string[] themeFiles = Directory.GetFiles(HttpContext.Current.Server.MapPath(filePathThemes));
 
                     // obtenemos cada archivo dentro de cada directorio o ruta de los layout
-                    foreach (string file in currentDirectories)
+                    foreach (string file in themeFiles)
                     {
                         // Aqui vemos si el archivo el layout que se pretende mostar si es asi 
                         // entonces obtenemos el contenido de esa plantilla para mostrar 
-                        if (layoutPathConfig.Length > 0 && file.Contains(layoutPathConfig))
+                        if (noFoundLayout.Length > 0 && file.Contains(noFoundLayout))
                         {
                             // Obtenemos el contenido del layout que hay que mostrar 
-                            filenoFoundPathServer = Utils.GetContentFile(file);
+                            noFoundContent = Utils.GetContentFile(file);
 
                             
                         }
@@ -265,16 +265,16 @@ namespace services.mvc.theme.Controllers
                         if (Path.GetFileNameWithoutExtension(file) == layout)
                         {
                             // Obtenemos el contenido del layout actual 
-                            layoutPathServer = Utils.GetContentFile(file);
+                            layoutContent = Utils.GetContentFile(file);
                             layoutInThemeExist = true;
                         }
                     }
 
                     // Si no se encuentra el layout y hay una ruta confifurada para el Not Found la seteamos
-                    if (!layoutInThemeExist && layoutPathConfig.Length>0)
+                    if (!layoutInThemeExist && noFoundLayout.Length>0)
                     {
                         layoutInThemeExist = true;
-                        layoutPathServer = filenoFoundPathServer;
+                        layoutContent = noFoundContent;
                     }
 
                     themePath = Utils.GetUrlPath(HttpContext.Current.Server.MapPath(filePathThemes));
@@ -292,14 +292,14 @@ namespace services.mvc.theme.Controllers
             }
             catch (Exception ex)
             {
-                layoutPathServer = string.Format("<p>{0}</p>", HttpUtility.HtmlEncode(ex.Message));
+                layoutContent = string.Format("<p>{0}</p>", HttpUtility.HtmlEncode(ex.Message));
                 error = ex.StackTrace;
                 status = 400;
             }
 
             return new
             {
-                content = layoutPathServer,
+                content = layoutContent,
                 path = string.Format("{0}/{1}", serviceUrlServer, themePath),
                 freetext = urlFreeText,
                 collectjs = urlServiceCollectJs,
